@@ -58,7 +58,7 @@ namespace NationalInstruments.Skyline.Notification.Http.Requests
             if (properties != null) Updates |= Updates.Properties;
             // Reads the property just assigned, which holds the same value as the argument, so the
             // result matches checking the argument directly.
-            if (NotificationConfigurations != null) Updates |= Updates.Configurations;
+            if (NotificationConfigurations != null) Updates |= Updates.NotificationConfigurations;
         }
     }
 }
