@@ -89,19 +89,19 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.NotificationMessages
     }
 
     /// <summary>
-    /// A response that carries either an Error or the ids done and the ids not found.
+    /// A delete's response: either an Error or the ids deleted and the ids not found.
     /// </summary>
-    public abstract class NotificationIdsResponse : ResponseMessage
+    public abstract class NotificationDeleteResponse : ResponseMessage
     {
-        protected NotificationIdsResponse(Message request, Error error) : base(request, error) { }
+        protected NotificationDeleteResponse(Message request, Error error) : base(request, error) { }
 
-        protected NotificationIdsResponse(Message request, List<string> done, List<string> notFound) : base(request, null)
+        protected NotificationDeleteResponse(Message request, List<string> deleted, List<string> notFound) : base(request, null)
         {
-            Done = done;
+            Deleted = deleted;
             NotFound = notFound;
         }
 
-        public List<string> Done { get; set; }
+        public List<string> Deleted { get; set; }
 
         public List<string> NotFound { get; set; }
     }
@@ -160,11 +160,11 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.NotificationMessages
         public NotificationUpdateAddressGroupResponse(Message request, AddressGroup result) : base(request, result) { }
     }
 
-    public class NotificationDeleteAddressGroupsResponse : NotificationIdsResponse
+    public class NotificationDeleteAddressGroupsResponse : NotificationDeleteResponse
     {
         public NotificationDeleteAddressGroupsResponse(Message request, Error error) : base(request, error) { }
 
-        public NotificationDeleteAddressGroupsResponse(Message request, List<string> done, List<string> notFound) : base(request, done, notFound) { }
+        public NotificationDeleteAddressGroupsResponse(Message request, List<string> deleted, List<string> notFound) : base(request, deleted, notFound) { }
     }
 
     public class NotificationGetAddressGroupsResponse : NotificationResponse<List<AddressGroup>>
@@ -228,11 +228,11 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.NotificationMessages
         public NotificationUpdateMessageTemplateResponse(Message request, MessageTemplate result) : base(request, result) { }
     }
 
-    public class NotificationDeleteMessageTemplatesResponse : NotificationIdsResponse
+    public class NotificationDeleteMessageTemplatesResponse : NotificationDeleteResponse
     {
         public NotificationDeleteMessageTemplatesResponse(Message request, Error error) : base(request, error) { }
 
-        public NotificationDeleteMessageTemplatesResponse(Message request, List<string> done, List<string> notFound) : base(request, done, notFound) { }
+        public NotificationDeleteMessageTemplatesResponse(Message request, List<string> deleted, List<string> notFound) : base(request, deleted, notFound) { }
     }
 
     public class NotificationGetMessageTemplatesResponse : NotificationResponse<List<MessageTemplate>>
@@ -309,11 +309,11 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.NotificationMessages
         public NotificationUpdateNotificationStrategyResponse(Message request, NotificationStrategy result) : base(request, result) { }
     }
 
-    public class NotificationDeleteNotificationStrategiesResponse : NotificationIdsResponse
+    public class NotificationDeleteNotificationStrategiesResponse : NotificationDeleteResponse
     {
         public NotificationDeleteNotificationStrategiesResponse(Message request, Error error) : base(request, error) { }
 
-        public NotificationDeleteNotificationStrategiesResponse(Message request, List<string> done, List<string> notFound) : base(request, done, notFound) { }
+        public NotificationDeleteNotificationStrategiesResponse(Message request, List<string> deleted, List<string> notFound) : base(request, deleted, notFound) { }
     }
 
     public class NotificationGetNotificationStrategiesResponse : NotificationResponse<List<NotificationStrategy>>
@@ -323,11 +323,19 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.NotificationMessages
         public NotificationGetNotificationStrategiesResponse(Message request, List<NotificationStrategy> result) : base(request, result) { }
     }
 
-    public class NotificationApplyNotificationStrategiesResponse : NotificationIdsResponse
+    public class NotificationApplyNotificationStrategiesResponse : ResponseMessage
     {
         public NotificationApplyNotificationStrategiesResponse(Message request, Error error) : base(request, error) { }
 
-        public NotificationApplyNotificationStrategiesResponse(Message request, List<string> done, List<string> notFound) : base(request, done, notFound) { }
+        public NotificationApplyNotificationStrategiesResponse(Message request, List<string> applied, List<string> notFound) : base(request, null)
+        {
+            Applied = applied;
+            NotFound = notFound;
+        }
+
+        public List<string> Applied { get; set; }
+
+        public List<string> NotFound { get; set; }
     }
 
     /// <summary>
