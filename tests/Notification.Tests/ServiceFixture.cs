@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Host;
 using MongoServer;
+using NationalInstruments.Skyline.MessageBus;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,6 +21,11 @@ namespace Notification.Tests
     {
         public const string AdminKey = "notification-admin-key";
         public const string ReadKey = "notification-read-key";
+
+        /// <summary>
+        /// A second interpreting stand-in, so that a group and a template can name different services.
+        /// </summary>
+        public const string OtherService = "sms";
 
         private readonly MongoStandIn _mongo;
         private readonly ServiceHost _host;
@@ -39,6 +45,7 @@ namespace Notification.Tests
             var httpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             _host = new ServiceHost("-notification", configDirectory, httpPort, new ManualResetEvent(false), TextWriter.Synchronized(_output));
+            MessageService.Current.Subscribe(InterpretingService.Create(OtherService, MessageService.Current, TextWriter.Null));
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/ninotification/") };
         }
 
