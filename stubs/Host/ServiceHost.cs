@@ -100,10 +100,7 @@ namespace Host
                 Body = reader.ReadToEnd()
             };
             var message = request.ToGenericMessage();
-            foreach (var header in headers)
-            {
-                message.Headers[header.Key] = header.Value;
-            }
+            message.Headers = headers;
 
             var response = _bus.Request(message)?.To<HttpResponse>();
             context.Response.StatusCode = response?.StatusCode ?? (int)HttpStatusCode.ServiceUnavailable;
