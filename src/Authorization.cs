@@ -23,12 +23,8 @@ namespace NationalInstruments.Skyline.Notification
         public static bool IsDeleteAllowed(AuthResult authResult)
             => IsAllowed("notification:Delete", authResult);
 
-        /// <summary>
-        /// Apply needs only a successful authentication status; no policy is evaluated. A null
-        /// result is not allowed.
-        /// </summary>
         public static bool IsApplyAllowed(AuthResult authResult)
-            => authResult?.Status == AuthStatus.Success;
+            => IsAllowed("notification:Apply", authResult);
 
         /// <summary>
         /// A null result is never allowed. Actions are checked against the global resource, so no

@@ -45,10 +45,9 @@ namespace NationalInstruments.Skyline.Notification
         {
             _traceLogger = traceLogger ?? throw new ArgumentNullException(nameof(traceLogger));
 
-            // The dictionary serializer is registered for the whole process. The driver rejects a
-            // second registration for the same type, so constructing this class twice in one
-            // process throws at this call.
-            BsonSerializer.RegisterSerializer(
+            // The dictionary serializer is registered for the whole process. A second instance
+            // finds it already registered and leaves it as it is.
+            BsonSerializer.TryRegisterSerializer(
                 typeof(Dictionary<string, string>),
                 new KeyEncodingDictionarySerializer<string>());
 
@@ -425,8 +424,6 @@ namespace NationalInstruments.Skyline.Notification
         /// <inheritdoc />
         public ResultTuple<NotificationStrategyRecord> UpdateNotificationStrategy(string id, Updates updates, string displayName, string description, IReadOnlyDictionary<string, string> properties, IEnumerable<NotificationConfiguration> notificationConfigurations)
         {
-            // Unlike the other update methods, this one has no try/catch, so database exceptions
-            // raised here reach the caller.
             var mongoUpdates = new List<UpdateDefinition<NotificationStrategyRecord>>();
             NotificationStrategyRecord notificationStrategyRecord = null;
             if ((updates & Updates.DisplayName) == Updates.DisplayName)
@@ -458,18 +455,26 @@ namespace NationalInstruments.Skyline.Notification
                 notificationStrategyRecord = replaceNotificationConfigurationsResult.Result;
             }
 
-            if (mongoUpdates.Any())
+            try
             {
-                notificationStrategyRecord = _notificationStrategyCollection.FindOneAndUpdate(
-                    Builders<NotificationStrategyRecord>.Filter.Eq(t => t.Id, id),
-                    Builders<NotificationStrategyRecord>.Update.Combine(mongoUpdates),
-                    new FindOneAndUpdateOptions<NotificationStrategyRecord> { ReturnDocument = ReturnDocument.After });
-            }
+                if (mongoUpdates.Any())
+                {
+                    notificationStrategyRecord = _notificationStrategyCollection.FindOneAndUpdate(
+                        Builders<NotificationStrategyRecord>.Filter.Eq(t => t.Id, id),
+                        Builders<NotificationStrategyRecord>.Update.Combine(mongoUpdates),
+                        new FindOneAndUpdateOptions<NotificationStrategyRecord> { ReturnDocument = ReturnDocument.After });
+                }
 
-            // This covers the case where no flags were set, or where the id matched nothing. If
-            // the id matched nothing, the record is null and is wrapped as a result that has no
-            // error.
-            notificationStrategyRecord = notificationStrategyRecord ?? _notificationStrategyCollection.Find(t => t.Id == id).FirstOrDefault();
+                // This covers the case where no flags were set, or where the id matched nothing. If
+                // the id matched nothing, the record is null and is wrapped as a result that has no
+                // error.
+                notificationStrategyRecord = notificationStrategyRecord ?? _notificationStrategyCollection.Find(t => t.Id == id).FirstOrDefault();
+            }
+            catch (Exception ex) when (ex is MongoException || ex is TimeoutException)
+            {
+                _traceLogger.Error($"Error while trying to update a notification strategy in the database: {ex}");
+                return new ResultTuple<NotificationStrategyRecord>(new Error(NotificationErrorCodes.NotificationDatabaseError));
+            }
 
             return new ResultTuple<NotificationStrategyRecord>(notificationStrategyRecord);
         }
@@ -645,8 +650,11 @@ namespace NationalInstruments.Skyline.Notification
                         notificationConfigurations.Select(
                             config => new NotificationConfigurationRecord(config)).ToList()),
                     new FindOneAndUpdateOptions<NotificationStrategyRecord> { ReturnDocument = ReturnDocument.After });
-                // If the id matched nothing, update is null, and AddStrategyReferences would then
-                // dereference null.
+                if (update == null)
+                {
+                    return new ResultTuple<NotificationStrategyRecord>(new Error(NotificationErrorCodes.NotificationNotificationStrategyNotFound, id));
+                }
+
                 var addReferencesResult = AddStrategyReferences(update);
                 return addReferencesResult == null ? new ResultTuple<NotificationStrategyRecord>(update) : new ResultTuple<NotificationStrategyRecord>(addReferencesResult);
             }

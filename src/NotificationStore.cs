@@ -43,9 +43,9 @@ namespace NationalInstruments.Skyline.Notification
         {
             _traceLogger = traceLogger;
             // Registers a global serializer for Dictionary<string, string>. This affects every
-            // serialization of that type in the process, not just this store. Constructing a
-            // second store registers it again.
-            BsonSerializer.RegisterSerializer(typeof(Dictionary<string, string>), new KeyEncodingDictionarySerializer());
+            // serialization of that type in the process, not just this store. A second store
+            // finds it already registered and leaves it as it is.
+            BsonSerializer.TryRegisterSerializer(typeof(Dictionary<string, string>), new KeyEncodingDictionarySerializer());
         }
 
         public Error TrySetConfiguration(List<SectionKeyValues> sections)
@@ -524,8 +524,8 @@ namespace NationalInstruments.Skyline.Notification
                 return new ResultTuple<NotificationStrategy>(getStrategyResult.Error);
             }
 
-            // The existence check happens here because the rest of this method has no try/catch,
-            // and FindOneAndUpdate on an unknown id would return null.
+            // The existence check happens here because FindOneAndUpdate on an unknown id would
+            // return null.
             if (getStrategyResult.Result.FirstOrDefault() == null)
             {
                 return new ResultTuple<NotificationStrategy>(new Error(NotificationErrorCodes.NotificationNotificationStrategyNotFound, id));
@@ -547,9 +547,14 @@ namespace NationalInstruments.Skyline.Notification
             }
             if ((updates & Updates.NotificationConfigurations) == Updates.NotificationConfigurations)
             {
-                // Configurations are replaced before the other fields are updated. If this fails,
-                // no field update is applied. Unlike CreateNotificationStrategy, the new
-                // configurations are not checked with ValidateNotificationConfigs.
+                // Configurations are checked and replaced before the other fields are updated. If
+                // this fails, no field update is applied.
+                var ncError = ValidateNotificationConfigs(notificationConfigurations);
+                if (ncError != null)
+                {
+                    return new ResultTuple<NotificationStrategy>(ncError);
+                }
+
                 var replaceResult = ReplaceNotificationConfigurations(id, notificationConfigurations);
                 if (replaceResult.HasError)
                 {
@@ -558,17 +563,25 @@ namespace NationalInstruments.Skyline.Notification
                 strategy = replaceResult.Result;
             }
 
-            // If both configurations and fields are updated, this result replaces the one from
-            // ReplaceNotificationConfigurations. It is read after the replace, so it includes the
-            // replaced configurations.
-            if (mods.Any())
+            try
             {
-                strategy = _notificationStrategyCollection.FindOneAndUpdate(
-                    Builders<NotificationStrategyRecord>.Filter.Eq(t => t.Id, id),
-                    Builders<NotificationStrategyRecord>.Update.Combine(mods),
-                    new FindOneAndUpdateOptions<NotificationStrategyRecord> { ReturnDocument = ReturnDocument.After });
+                // If both configurations and fields are updated, this result replaces the one from
+                // ReplaceNotificationConfigurations. It is read after the replace, so it includes the
+                // replaced configurations.
+                if (mods.Any())
+                {
+                    strategy = _notificationStrategyCollection.FindOneAndUpdate(
+                        Builders<NotificationStrategyRecord>.Filter.Eq(t => t.Id, id),
+                        Builders<NotificationStrategyRecord>.Update.Combine(mods),
+                        new FindOneAndUpdateOptions<NotificationStrategyRecord> { ReturnDocument = ReturnDocument.After });
+                }
+                strategy = strategy ?? _notificationStrategyCollection.Find(t => t.Id.Equals(id)).FirstOrDefault();
             }
-            strategy = strategy ?? _notificationStrategyCollection.Find(t => t.Id.Equals(id)).FirstOrDefault();
+            catch (Exception e) when (e is MongoException || e is TimeoutException)
+            {
+                _traceLogger.Error($"Error while trying to update a notification strategy in the database: {e}");
+                return new ResultTuple<NotificationStrategy>(new Error(NotificationErrorCodes.NotificationDatabaseError));
+            }
 
             return new ResultTuple<NotificationStrategy>(strategy?.ToNotificationStrategy());
         }
@@ -853,8 +866,11 @@ namespace NationalInstruments.Skyline.Notification
                             .ToList()),
                     new FindOneAndUpdateOptions<NotificationStrategyRecord> {ReturnDocument = ReturnDocument.After});
 
-                // If the id no longer exists, result is null, and this call throws
-                // NullReferenceException. The catch clause does not handle that exception.
+                if (result == null)
+                {
+                    return new ResultTuple<NotificationStrategyRecord>(new Error(NotificationErrorCodes.NotificationNotificationStrategyNotFound, id));
+                }
+
                 var addRefError = AddStrategyReferences(result.ToNotificationStrategy());
                 return (addRefError == null) ? new ResultTuple<NotificationStrategyRecord>(result) : new ResultTuple<NotificationStrategyRecord>(addRefError);
             }

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
+using Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,6 +27,10 @@ namespace Notification.Tests
         public void StartConnectsToTheDatabaseAndRefusesAMissingSection()
         {
             Assert.Equal(HttpStatusCode.OK, _service.Send(HttpMethod.Get, "v1/address-groups").Status);
+            using (var again = new ServiceHost("-notification", _service.ConfigDirectory, ServiceFixture.FreePort(), new ManualResetEvent(false), TextWriter.Null))
+            {
+                Assert.StartsWith("NotificationGetAddressGroupsResponse {\"result\":[", again.HandleLine($"NotificationGetAddressGroupsRequest {ServiceFixture.ReadKey} {{}}"));
+            }
 
             var configDirectory = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(configDirectory, "Other.json"), "{ \"Other\": { \"Mongo.Port\": \"1\" } }");
@@ -93,6 +99,7 @@ namespace Notification.Tests
 
             var applied = _service.Send(HttpMethod.Post, $"v1/notification-strategies/{id}/apply", new { messageTemplateSubstitutionFields = new { name } });
             Assert.Equal(HttpStatusCode.NoContent, applied.Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, _service.Send(HttpMethod.Post, $"v1/notification-strategies/{id}/apply", new { messageTemplateSubstitutionFields = new { name } }, ServiceFixture.ReadKey).Status);
             Assert.Contains($"sent {{\"addressFields\":{{\"to\":[\"ops@example.com\"]}},\"messageFields\":{{\"subject\":\"Hello {name}, {{{{unknown}}}}\"}}}}", _service.Output);
 
             var missing = _service.Send(HttpMethod.Post, "v1/notification-strategies/6b1f81d38f6df912279dcf99/apply", new { messageTemplateSubstitutionFields = new { name } });

@@ -37,19 +37,27 @@ namespace Notification.Tests
             var section = configuration["Notification"];
             _mongo = new MongoStandIn(0, (string)section["Mongo.User"], (string)section["Mongo.Password"]);
             section["Mongo.Port"] = _mongo.Port.ToString();
-            var configDirectory = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(configDirectory, "Notification.json"), configuration.ToString());
+            ConfigDirectory = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(ConfigDirectory, "Notification.json"), configuration.ToString());
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var httpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            _host = new ServiceHost("-notification", configDirectory, httpPort, new ManualResetEvent(false), TextWriter.Synchronized(_output));
+            var httpPort = FreePort();
+            _host = new ServiceHost("-notification", ConfigDirectory, httpPort, new ManualResetEvent(false), TextWriter.Synchronized(_output));
             MessageService.Current.Subscribe(InterpretingService.Create(OtherService, MessageService.Current, TextWriter.Null));
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/ninotification/") };
         }
 
         public HttpClient Http { get; }
+
+        public string ConfigDirectory { get; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         /// <summary>
         /// What the interpreting stand-in printed so far.
