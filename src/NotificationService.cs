@@ -4,6 +4,7 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using NationalInstruments.Internal;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.Notification.Http.Models;
@@ -329,7 +330,7 @@ namespace NationalInstruments.Skyline.Notification
             var privileges = HttpUtility.GetRequestPrivileges(request);
             var response = new RootEndpointResponse
             {
-                Version = "23.5.1.49187",
+                Version = NIAssemblyInfo.FileVersion,
                 VersionDictionary = new Dictionary<string, object>()
                     {
                         { "v1", new Http.V1Operations(privileges) },
@@ -381,7 +382,7 @@ namespace NationalInstruments.Skyline.Notification
         private HttpResponse HandleHttpUpdateAddressGroup(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
             // The id comes from the {id} segment of the path, not from the body.
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var deserializeTuple = HttpUtility.DeserializeRequest<HttpUpdateAddressGroupRequest>(request);
 
             if (deserializeTuple.HasError)
@@ -403,7 +404,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpGetAddressGroup(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var resultTuple = _notificationFacade.GetAddressGroup(id, authResult);
 
             if (resultTuple.HasError)
@@ -423,7 +424,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpDeleteAddressGroup(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var resultTuple = _notificationFacade.DeleteAddressGroups(new List<string> { id }, authResult);
 
             if (resultTuple.HasError)
@@ -470,7 +471,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpGetMessageTemplate(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var resultTuple = _notificationFacade.GetMessageTemplate(id, authResult);
 
             if (resultTuple.HasError)
@@ -486,7 +487,7 @@ namespace NationalInstruments.Skyline.Notification
 
         private HttpResponse HandleHttpUpdateMessageTemplate(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var deserializeTuple = HttpUtility.DeserializeRequest<HttpUpdateMessageTemplateRequest>(request);
 
             if (deserializeTuple.HasError)
@@ -507,7 +508,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpDeleteMessageTemplate(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var resultTuple = _notificationFacade.DeleteMessageTemplates(new List<string> { id }, authResult);
             
             if (resultTuple.HasError)
@@ -549,8 +550,8 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpGetNotificationStrategy(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
-            var expandNotificationConfigurations = HttpUtility.ConvertBool(routeMatch.UriTemplateMatch.QueryParameters["expandNotificationConfigurations"]);
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
+            var expandNotificationConfigurations = HttpUtility.ConvertBool(routeMatch.UriTemplateMatch.QueryParameters[Http.Constants.ExpandNotificationConfigurations]);
             var resultTuple = _notificationFacade.GetNotificationStrategy(id, expandNotificationConfigurations, authResult);
 
             if (resultTuple.HasError)
@@ -567,7 +568,7 @@ namespace NationalInstruments.Skyline.Notification
 
         private HttpResponse HandleHttpUpdateNotificationStrategy(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var deserializeTuple = HttpUtility.DeserializeRequest<HttpUpdateNotificationStrategyRequest>(request);
 
             if (deserializeTuple.HasError)
@@ -592,7 +593,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpDeleteNotificationStrategy(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             var resultTuple = _notificationFacade.DeleteNotificationStrategies(new List<string> { id }, authResult);
 
             if (resultTuple.HasError)
@@ -605,7 +606,7 @@ namespace NationalInstruments.Skyline.Notification
 
         private HttpResponse HandleHttpApplyNotificationStrategy(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var id = routeMatch.UriTemplateMatch.BoundVariables["id"];
+            var id = routeMatch.UriTemplateMatch.BoundVariables[Http.Constants.Id];
             
             var deserializeTuple = HttpUtility.DeserializeRequest<HttpApplyNotificationStrategyRequest>(request);
             if (deserializeTuple.HasError)
@@ -652,7 +653,7 @@ namespace NationalInstruments.Skyline.Notification
         /// </summary>
         private HttpResponse HandleHttpGetAllNotificationStrategies(HttpRequest request, RouteMatch routeMatch, AuthResult authResult)
         {
-            var expandNotificationConfigurations = HttpUtility.ConvertBool(routeMatch.UriTemplateMatch.QueryParameters["expandNotificationConfigurations"]);
+            var expandNotificationConfigurations = HttpUtility.ConvertBool(routeMatch.UriTemplateMatch.QueryParameters[Http.Constants.ExpandNotificationConfigurations]);
             var resultTuple = _notificationFacade.GetNotificationStrategies(null, expandNotificationConfigurations, authResult);
 
             return resultTuple.HasError
