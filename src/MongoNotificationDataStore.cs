@@ -381,9 +381,9 @@ namespace NationalInstruments.Skyline.Notification
         {
             try
             {
-                var notificationConfiguration = _notificationStrategyCollection.Find(t => t.Id == id).FirstOrDefault();
+                var notificationStrategy = _notificationStrategyCollection.Find(t => t.Id == id).FirstOrDefault();
 
-                if (notificationConfiguration == null)
+                if (notificationStrategy == null)
                 {
                     return new ResultTuple<NotificationStrategyRecord>(new Error(NotificationErrorCodes.NotificationNotificationStrategyNotFound, id));
                 }
@@ -392,7 +392,7 @@ namespace NationalInstruments.Skyline.Notification
                 // is missing fails the whole call with its not-found error.
                 if (expandNotificationConfigurations)
                 {
-                    foreach (var notificationConfigurationRecord in notificationConfiguration.NotificationConfigurations)
+                    foreach (var notificationConfigurationRecord in notificationStrategy.NotificationConfigurations)
                     {
                         notificationConfigurationRecord.IsExpanded = true;
                         var addressGroupResult = GetAddressGroup(notificationConfigurationRecord.AddressGroupId);
@@ -412,7 +412,7 @@ namespace NationalInstruments.Skyline.Notification
                     }
                 }
 
-                return new ResultTuple<NotificationStrategyRecord>(notificationConfiguration);
+                return new ResultTuple<NotificationStrategyRecord>(notificationStrategy);
             }
             catch (Exception ex) when (ex is MongoException || ex is TimeoutException)
             {

@@ -648,11 +648,11 @@ namespace NationalInstruments.Skyline.Notification
                         );
                 }
                 
-                var agResult = ExpandNotificationStrategies(result);
-                return agResult.HasError ? 
-                    new ResultTuple<List<NotificationStrategy>>(agResult.Error) : 
+                var expandResult = ExpandNotificationStrategies(result);
+                return expandResult.HasError ? 
+                    new ResultTuple<List<NotificationStrategy>>(expandResult.Error) : 
                     new ResultTuple<List<NotificationStrategy>>(
-                        agResult.Result.Select(t => t.ToNotificationStrategy()).ToList()
+                        expandResult.Result.Select(t => t.ToNotificationStrategy()).ToList()
                     );
             }
             catch (Exception e) when (e is MongoException || e is TimeoutException)
@@ -897,15 +897,15 @@ namespace NationalInstruments.Skyline.Notification
                         return new Error(NotificationErrorCodes.NotificationMissingMessageTemplateId);
                     }
 
-                    var idResult = _addressGroupCollection.Find(t => t.Id.Equals(notificationConfig.AddressGroupId)).FirstOrDefault();
-                    if (idResult == null)
+                    var addressGroup = _addressGroupCollection.Find(t => t.Id.Equals(notificationConfig.AddressGroupId)).FirstOrDefault();
+                    if (addressGroup == null)
                     {
                         return new Error(NotificationErrorCodes.NotificationAddressGroupNotFound,
                             notificationConfig.AddressGroupId);
                     }
 
-                    var messageResult = _messageTemplateCollection.Find(t => t.Id.Equals(notificationConfig.MessageTemplateId)).FirstOrDefault();
-                    if (messageResult == null)
+                    var messageTemplate = _messageTemplateCollection.Find(t => t.Id.Equals(notificationConfig.MessageTemplateId)).FirstOrDefault();
+                    if (messageTemplate == null)
                     {
                         return new Error(NotificationErrorCodes.NotificationMessageTemplateNotFound,
                             notificationConfig.MessageTemplateId);
@@ -914,7 +914,7 @@ namespace NationalInstruments.Skyline.Notification
                     // A group and a template can only be paired when they share the same
                     // InterpretingServiceName. The comparison is ordinal and case-sensitive, and a
                     // null name on the group throws.
-                    if (!idResult.InterpretingServiceName.Equals(messageResult.InterpretingServiceName))
+                    if (!addressGroup.InterpretingServiceName.Equals(messageTemplate.InterpretingServiceName))
                     {
                         return new Error(NotificationErrorCodes.NotificationIncompatibleAddressGroupAndMessageTemplate);
                     }
@@ -967,7 +967,7 @@ namespace NationalInstruments.Skyline.Notification
                 // usersInfo for the configured user is a cheap command that needs authentication.
                 // Only TimeoutException is turned into an error here, and other Mongo exceptions
                 // propagate to the caller's catch.
-                var result = _database.RunCommand<BsonDocument>(new BsonDocument("usersInfo", user));
+                _database.RunCommand<BsonDocument>(new BsonDocument("usersInfo", user));
             }
             catch (TimeoutException e)
             {
